@@ -21,7 +21,7 @@ internal static class Program
         var screen = screenIndex >= 0 && screenIndex + 1 < args.Length ? args[screenIndex + 1] : null;
         if (args.Contains("--export-menu-test", StringComparer.OrdinalIgnoreCase))
         {
-            var testForm = new MainForm(light: true, startScreen: "week");
+            var testForm = new MainForm(screenshotMode: true, startScreen: "week");
             // The test is posted after Shown so it runs once the form is fully displayed. Any
             // exception maps to exit code 1, and the form always closes.
             testForm.Shown += (_, _) => testForm.BeginInvoke(() =>
@@ -60,7 +60,7 @@ internal static class Program
             return;
         }
         // Screenshot runs use the light appearance so that captured images look consistent.
-        var form = new MainForm(light: shot >= 0, startScreen: screen);
+        var form = new MainForm(screenshotMode: shot >= 0, startScreen: screen);
         if (shot >= 0 && shot + 1 < args.Length)
         {
             var outputPath = Path.GetFullPath(args[shot + 1]);

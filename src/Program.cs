@@ -79,7 +79,7 @@ public sealed class WeekRecord
             // and turned into the done flag.
             if (item.Text.Contains("##已完成##", StringComparison.Ordinal))
             {
-                item.Text = item.Text.Replace("##已完成##", "", StringComparison.Ordinal).Trim();
+                item.Text = item.Text.Replace("##已完成##", "").Trim();
                 item.IsDone = true;
             }
         }
