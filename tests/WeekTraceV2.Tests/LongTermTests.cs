@@ -1,0 +1,83 @@
+namespace WeekTraceV2.Tests;
+
+public class LongTermTests : UiTest
+{
+    private static List<MindMapCard> Cards(Form form) => All(form).OfType<MindMapCard>().ToList();
+    private static string Index(MindMapCard card) => card.Controls[0].Text;
+    private static string Name(MindMapCard card) => card.Controls[1].Text;
+    private List<string> SavedNames() => Saved().Domains.Select(domain => domain.Name).ToList();
+
+    private static void Prompt(string? text) => Answer(dialog => dialog is TextPromptForm, dialog =>
+    {
+        if (text is null) { ((Button)dialog.CancelButton!).PerformClick(); return; }
+        Find<TextBox>(dialog).Text = text;
+        ((Button)dialog.AcceptButton!).PerformClick();
+    });
+
+    private static void Confirm(DialogResult result) => Answer(dialog => dialog.GetType().Name == "MessageBoxForm", dialog => dialog.DialogResult = result);
+
+    [Fact]
+    public void GoalsOfADomainAreEditedAndTheTipShowsOnFirstStartOnly()
+    {
+        var form = Open("longterm");
+        Assert.Equal(["工作", "健身", "阅读"], Cards(form).Select(Name));
+        var tip = Find<OnboardingTip>(form);
+        Click(tip, "知道了");
+        Assert.Empty(All(form).OfType<OnboardingTip>());
+
+        var card = Cards(form)[0];
+        Find<TextBox>(card, box => box.Multiline).Text = "升职";
+        Click(card, "＋ 添加子目标");
+        Find<TextBox>(card, box => !box.Multiline).Text = "学会演讲";
+        Click(card, "＋ 添加子目标");
+        All(card).OfType<TextBox>().Last().Text = "带新人";
+        WaitSaved(form);
+        Assert.Equal("升职", Saved().Domains[0].PrimaryGoal);
+        Assert.Equal(["学会演讲", "带新人"], Saved().Domains[0].ChildGoals);
+
+        Find<LinePanel>(card, row => row.Controls.OfType<TextBox>().Any(box => box.Text == "学会演讲")).ContextMenuStrip!.Items[0].PerformClick();
+        WaitSaved(form);
+        Assert.Equal(["带新人"], Saved().Domains[0].ChildGoals);
+        form.Close();
+
+        Assert.Empty(All(Open("longterm")).OfType<OnboardingTip>());
+    }
+
+    [Fact]
+    public void ADomainIsAddedOnlyWithAName()
+    {
+        var form = Open("longterm");
+        Prompt(null);
+        Click(form, "＋ 新增领域");
+        Prompt("   ");
+        Click(form, "＋ 新增领域");
+        Assert.Equal(3, Cards(form).Count);
+
+        Prompt(" 家庭 ");
+        Click(form, "＋ 新增领域");
+        Assert.Equal(("04", "家庭"), (Index(Cards(form)[3]), Name(Cards(form)[3])));
+        WaitSaved(form);
+        Assert.Equal(["工作", "健身", "阅读", "家庭"], SavedNames());
+    }
+
+    [Fact]
+    public void ADomainIsRenamedAndDeletedAfterConfirming()
+    {
+        var form = Open("longterm");
+        var menu = Cards(form)[0].Controls[1].ContextMenuStrip!;
+        Prompt("事业");
+        menu.Items[0].PerformClick();
+        Assert.Equal("事业", Name(Cards(form)[0]));
+        WaitSaved(form);
+        Assert.Equal(["事业", "健身", "阅读"], SavedNames());
+
+        Confirm(DialogResult.Cancel);
+        menu.Items[1].PerformClick();
+        Assert.Equal(3, Cards(form).Count);
+        Confirm(DialogResult.OK);
+        menu.Items[1].PerformClick();
+        Assert.Equal([("01", "健身"), ("02", "阅读")], Cards(form).Select(card => (Index(card), Name(card))));
+        WaitSaved(form);
+        Assert.Equal(["健身", "阅读"], SavedNames());
+    }
+}
