@@ -100,7 +100,7 @@ internal sealed class GoalRow : LinePanel
 
     private void LayoutParts()
     {
-        // Resize can run inside the base constructor, before the parts exist.
+        // The constructor sets the height before the parts exist.
         if (_editor is null) return;
         var right = _remove is null ? 8 : 44;
         _handle.Bounds = new Rectangle(0, 0, 24, Height - 1);
