@@ -22,7 +22,7 @@ public abstract class UiTest : IDisposable
 
     public void Dispose()
     {
-        foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+        foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
         Directory.Delete(Home, true);
     }
 

@@ -19,7 +19,7 @@ public class WeekPageTests : UiTest
             Click(form, tab);
             var page = Page(form)!;
             Assert.Equal(tab == "周目标" ? typeof(WeeklyTaskPage) : tab == "周复盘" ? typeof(WeekReviewPage) : typeof(DailyPage), page.GetType());
-            Assert.Contains(All(page).OfType<Label>(), label => label.Text.StartsWith(tab == "周复盘" ? "周复盘" : tab));
+            Assert.Contains(All(page).OfType<Label>(), label => label.Text.StartsWith(tab));
         }
     }
 
