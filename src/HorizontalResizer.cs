@@ -29,9 +29,10 @@ internal sealed class HorizontalResizer : Control
     protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e);
-        if (_lastY is not int last || MousePosition.Y == last) return;
-        _lastY = MousePosition.Y;
-        Dragged?.Invoke(this, MousePosition.Y - last);
+        var y = MousePosition.Y;
+        if (_lastY is not int last || y == last) return;
+        _lastY = y;
+        Dragged?.Invoke(this, y - last);
     }
 
     protected override void OnMouseUp(MouseEventArgs e)
