@@ -36,8 +36,10 @@ internal sealed class DataStore
         Directory.CreateDirectory(_folder);
         EnsureVersionSnapshot();
         AppData data;
+        // An unreadable data.json falls back to the backup, so the saves that follow keep the last
+        // good data instead of writing the defaults over it.
         if (File.Exists(DataPath))
-            data = Deserialize(DataPath) ?? AppData.CreateDefault();
+            data = Deserialize(DataPath) ?? Deserialize(BackupPath) ?? AppData.CreateDefault();
         else
         {
             string? importedFrom = null;

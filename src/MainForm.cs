@@ -300,6 +300,7 @@ public sealed class MainForm : Form
         ApplySideState(_weekButton, _section == "week" && IsCurrentWeek(_selectedWeek));
         _weekButton.Text = $"WEEK {EnsureCurrentWeek().WeekNumber}";
         _history.SuspendLayout();
+        foreach (var old in _history.Controls.Cast<Control>().ToList()) old.Dispose();
         _history.Controls.Clear();
         // The current week appears only as the WEEK button above the archive, so it is left out of
         // the history list. Older weeks are listed newest first.

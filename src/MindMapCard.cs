@@ -55,6 +55,7 @@ internal sealed class MindMapCard : LinePanel
     private void BuildChildren()
     {
         _childViewport.SuspendLayout();
+        foreach (var old in _childViewport.Controls.Cast<Control>().ToList()) old.Dispose();
         _childViewport.Controls.Clear();
         _childPanels.Clear();
         for (var i = 0; i < _domain.ChildGoals.Count; i++)
@@ -113,7 +114,7 @@ internal sealed class MindMapCard : LinePanel
         if (_childViewport is null || _addButton is null) return;
         // Predicts the vertical scrollbar from rows of 48 plus the add-button area, so rows can
         // shrink by the bar width and no horizontal scrollbar appears.
-        var hasVertical = _domain.ChildGoals.Count * 48 + 36 > _childViewport.ClientSize.Height;
+        var hasVertical = _domain.ChildGoals.Count * 48 + 42 > _childViewport.ClientSize.Height;
         var width = Math.Max(180, _childViewport.ClientSize.Width - 3 - (hasVertical ? SystemInformation.VerticalScrollBarWidth : 0));
         for (var i = 0; i < _childPanels.Count; i++)
         {
@@ -137,11 +138,10 @@ internal sealed class MindMapCard : LinePanel
         var primaryRight = _primaryPanel.Right;
         var primaryCenter = _primaryPanel.Top + _primaryPanel.Height / 2;
         var fanX = primaryRight + 28;
-        var scrollY = _childViewport.AutoScrollPosition.Y;
-        // Row centres are turned into card coordinates using the scroll offset, which is zero or
-        // negative. Rows scrolled out of view are dropped so no line points outside the viewport.
+        // Row centres are turned into card coordinates. A row's Top already moves with the scroll
+        // offset. Rows scrolled out of view are dropped so no line points outside the viewport.
         var yValues = _childPanels
-            .Select(panel => _childViewport.Top + panel.Top + scrollY + panel.Height / 2)
+            .Select(panel => _childViewport.Top + panel.Top + panel.Height / 2)
             .Where(y => y >= _childViewport.Top && y <= _childViewport.Bottom)
             .ToList();
         if (yValues.Count == 0) return;

@@ -158,6 +158,7 @@ internal sealed class DailyPage : Panel
     private void RebuildRows(string? focusId = null)
     {
         _rows.SuspendLayout();
+        foreach (var old in _rows.Controls.Cast<Control>().ToList()) old.Dispose();
         _rows.Controls.Clear();
         GoalRow? focused = null;
         for (var i = 0; i < _day.PlanItems.Count; i++)
@@ -322,6 +323,7 @@ internal sealed class LongTermPage : Panel
     private void RebuildCards()
     {
         _stack.SuspendLayout();
+        foreach (var old in _stack.Controls.Cast<Control>().ToList()) old.Dispose();
         _stack.Controls.Clear();
         _cards.Clear();
         for (var i = 0; i < _domains.Count; i++)

@@ -259,6 +259,7 @@ internal sealed class WeeklyTaskPage : Panel
     private void RebuildRows(string? focusId = null)
     {
         _rows.SuspendLayout();
+        foreach (var old in _rows.Controls.Cast<Control>().ToList()) old.Dispose();
         _rows.Controls.Clear();
         GoalRow? focused = null;
         for (var index = 0; index < _week.GoalItems.Count; index++)

@@ -66,7 +66,7 @@ public class DataTests : UiTest
     }
 
     [Fact]
-    public void AnUnreadableDataFileGivesTheDefaultData()
+    public void AnUnreadableDataFileGivesItsBackupOrElseTheDefaultData()
     {
         Directory.CreateDirectory(DataFolder);
         File.WriteAllText(DataFile, "{ not json");
@@ -75,6 +75,11 @@ public class DataTests : UiTest
         Assert.Equal(["工作", "健身", "阅读"], data.Domains.Select(domain => domain.Name));
         Assert.Empty(data.Weeks);
         Assert.False(store.ImportedLegacyData);
+
+        // With a readable backup, its data is loaded and outlasts the saves of a start and a close.
+        ExportWriter.WriteAll(Path.Combine(DataFolder, "data.backup.json"), new AppData { Domains = [new DomainRecord { Name = "备份" }] }, true);
+        Open().Close();
+        Assert.Equal(["备份"], Saved().Domains.Select(domain => domain.Name));
     }
 
     [Fact]

@@ -44,6 +44,26 @@ public class LongTermTests : UiTest
     }
 
     [Fact]
+    public void ConnectorLinesMeetTheRowsWhileTheGoalsAreScrolled()
+    {
+        var store = new DataStore(DataFolder);
+        var data = store.Load(MainForm.DayKeys);
+        data.Domains[0].ChildGoals = ["一", "二", "三", "四", "五", "六", "七", "八"];
+        store.Save(data);
+        var card = Cards(Open("longterm"))[0];
+        var viewport = Field<Panel>(card, "_childViewport");
+        viewport.AutoScrollPosition = new Point(0, 30);
+        var rows = Field<List<LinePanel>>(card, "_childPanels");
+        Assert.Equal(-30, rows[0].Top);
+
+        using var bitmap = new Bitmap(card.Width, card.Height);
+        card.DrawToBitmap(bitmap, new Rectangle(Point.Empty, card.Size));
+        var centres = rows.Select(row => viewport.Top + row.Top + row.Height / 2).Where(y => y >= viewport.Top && y <= viewport.Bottom).ToList();
+        Assert.NotEmpty(centres);
+        foreach (var y in centres) Assert.Equal(Theme.Accent.ToArgb(), bitmap.GetPixel(viewport.Left - 5, y).ToArgb());
+    }
+
+    [Fact]
     public void ADomainIsAddedOnlyWithAName()
     {
         var form = Open("longterm");

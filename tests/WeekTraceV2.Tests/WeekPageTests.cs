@@ -82,7 +82,10 @@ public class WeekPageTests : UiTest
         var archive = Find<FlowLayoutPanel>(form, panel => panel.Controls.OfType<Button>().Any());
         Assert.Single(archive.Controls);
         Assert.Equal($"WEEK {Saved().Weeks.Single(week => week.Id != old.Id).WeekNumber - 1}", archive.Controls[0].Text);
-        ((Button)archive.Controls[0]).PerformClick();
+        var weekButton = (Button)archive.Controls[0];
+        weekButton.PerformClick();
+        // The list is built anew on every render, and the old buttons are disposed.
+        Assert.True(weekButton.IsDisposed);
         var row = Find<GoalRow>(form);
         Assert.True(row.ReadOnly && Editor(row).ReadOnly);
         Assert.DoesNotContain(All(form).OfType<Button>(), button => button.Text == "＋ 新增一行");
