@@ -92,9 +92,9 @@ internal sealed class GoalRow : LinePanel
         _editor.SelectionStart = _editor.TextLength;
     }
 
-    protected override void OnResize(EventArgs eventargs)
+    protected override void OnResize(EventArgs e)
     {
-        base.OnResize(eventargs);
+        base.OnResize(e);
         LayoutParts();
     }
 

@@ -377,8 +377,8 @@ public sealed class MainForm : Form
         else
         {
             // An unknown tab falls back to day index 0 (Monday), because IndexOf returns -1.
-            var value = Math.Max(0, Array.IndexOf(DayKeys, _tab));
-            view = new DailyPage(_selectedWeek, value, readOnly, MarkDirty);
+            var dayIndex = Math.Max(0, Array.IndexOf(DayKeys, _tab));
+            view = new DailyPage(_selectedWeek, dayIndex, readOnly, MarkDirty);
         }
         view.Dock = DockStyle.Fill;
         _content.Controls.Add(view);

@@ -90,9 +90,9 @@ internal sealed class MindMapCard : LinePanel
         Invalidate();
     }
 
-    protected override void OnResize(EventArgs eventargs)
+    protected override void OnResize(EventArgs e)
     {
-        base.OnResize(eventargs);
+        base.OnResize(e);
         const int left = 122;
         const int primaryLeft = left + 26;
         // The primary box takes a third of the space right of the label column, kept between 270
