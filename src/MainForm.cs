@@ -632,6 +632,6 @@ public sealed class MainForm : Form
     {
         button.BackColor = active ? Theme.Accent : Color.Transparent;
         button.ForeColor = active ? Theme.LightText : Theme.Ink;
-        button.FlatAppearance.MouseOverBackColor = active ? Theme.Accent : Color.FromArgb(247, 224, 214);
+        button.FlatAppearance.MouseOverBackColor = active ? Theme.Accent : Theme.AccentSoft;
     }
 }

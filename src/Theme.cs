@@ -28,7 +28,7 @@ internal static class Theme
     {
         var button = new Button { Text = text, FlatStyle = FlatStyle.Flat, BackColor = Color.Transparent, ForeColor = Ink, Font = Chinese, Cursor = Cursors.Hand, UseVisualStyleBackColor = false };
         button.FlatAppearance.BorderSize = 0;
-        button.FlatAppearance.MouseOverBackColor = Color.FromArgb(247, 224, 214);
+        button.FlatAppearance.MouseOverBackColor = AccentSoft;
         return button;
     }
 
