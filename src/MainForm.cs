@@ -402,8 +402,7 @@ public sealed class MainForm : Form
         // Goals and domain text are rebuilt from their item lists before every save, so the
         // plain-text fields written to disk always match the lists.
         SyncLegacyFields();
-        var saved = _store.Save(_data);
-        if (saved)
+        if (_store.Save(_data))
         {
             _saveLabel.Text = "SAVED";
             _saveLabel.ForeColor = Theme.Muted;
@@ -434,8 +433,7 @@ public sealed class MainForm : Form
         if (_screenshotMode || _data.Settings.OnboardingSeen) return;
         _data.Settings.OnboardingSeen = true;
         SaveNow();
-        var tip = new OnboardingTip { Anchor = AnchorStyles.Right | AnchorStyles.Bottom, Location = new Point(ClientSize.Width - 334, ClientSize.Height - 156) };
-        _onboardingTip = tip;
+        _onboardingTip = new OnboardingTip { Anchor = AnchorStyles.Right | AnchorStyles.Bottom, Location = new Point(ClientSize.Width - 334, ClientSize.Height - 156) };
         _onboardingTip.Dismissed += (_, _) =>
         {
             Controls.Remove(_onboardingTip);

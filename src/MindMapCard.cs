@@ -118,7 +118,7 @@ internal sealed class MindMapCard : LinePanel
         var width = Math.Max(180, _childViewport.ClientSize.Width - 3 - (hasVertical ? SystemInformation.VerticalScrollBarWidth : 0));
         for (var i = 0; i < _childPanels.Count; i++)
         {
-            var panel = (LinePanel)_childPanels[i];
+            var panel = _childPanels[i];
             panel.Bounds = new Rectangle(0, i * 48, width, 48);
             panel.Controls[0].Bounds = new Rectangle(14, 13, Math.Max(60, width - 74), 23);
             panel.Controls[1].Bounds = new Rectangle(width - 52, 0, 38, 47);
